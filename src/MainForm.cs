@@ -225,6 +225,13 @@ namespace CommunicationApp
 		}
 		void log(string data)
 		{
+			// Mono's X11 driver hangs when the log scrolls from the upload task, so its lines are
+			// handed to the UI thread.
+			if (richTextBox1.InvokeRequired)
+			{
+				richTextBox1.BeginInvoke((Action<string>)log, data);
+				return;
+			}
 			richTextBox1.AppendText(DateTime.UtcNow.ToLongTimeString() + " " + data + "\n");
 		}
 

@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Ports;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace CommunicationApp.Tests
+{
+	/// <summary>
+	/// The jobs through MainForm as Program creates it, against the stand-in device on a
+	/// pseudo-terminal; the runner needs stubs/modemlines.so preloaded and an X display.
+	/// </summary>
+	public sealed class DeviceJobTests : IDisposable
+	{
+		static readonly string programFolder = Application.StartupPath;
+		static readonly string firmwareFolder = Path.Combine(programFolder, "encryptedFiles");
+		static readonly string flashDat = Path.Combine(programFolder, "flash.dat");
+
+		readonly string storedImage = Path.GetTempFileName();
+		readonly List<string> messages = new List<string>();
+		Process device;
+		MainForm form;
+		string fileToChoose;
+
+		public DeviceJobTests()
+		{
+			if (Directory.Exists(firmwareFolder))
+			{
+				Directory.Delete(firmwareFolder, true);
+			}
+			Directory.CreateDirectory(firmwareFolder);
+			File.Delete(flashDat);
+			File.Delete(storedImage);
+		}
+
+		public void Dispose()
+		{
+			form?.Dispose();
+			device?.Kill();
+			File.Delete(storedImage);
+		}
+
+		[Fact]
+		public void ConnectFindsTheDeviceAndSelectsTheNewestFirmwareFile()
+		{
+			WriteFirmware("FSM1_FPP1_Test_V_1_5.bin", 100);
+			WriteFirmware("FSM1_FPP1_Test_V_2_1.bin", 100);
+			Connect("--address", "7", "--id", "4711", "--version", "1.0");
+
+			Assert.Contains("FSM1 detected.", Log);
+			Assert.Contains("Device ID: 4711 Modbusaddress: 7 Firmware version: 1\n", Log);
+			Assert.Contains("Selected firmware file: FSM1_FPP1_Test_V_2_1.bin", Log);
+			Assert.True(Find<Button>("button2").Enabled);
+		}
+
+		[Fact]
+		public void ConnectWithNoDeviceAnsweringClosesThePort()
+		{
+			// 248 lies beyond the scan's addresses, so nothing answers it.
+			Connect("--address", "248");
+
+			Assert.Equal(new[] { "No device in modbus mode detected." }, messages);
+			Assert.False(Port.IsOpen);
+		}
+
+		[Fact]
+		public void ConnectWithTwoDevicesRefusesBoth()
+		{
+			Connect("--address", "1", "--address", "2");
+
+			Assert.Equal(new[] { "Too many devices in modbus mode detected. Make sure that only one device is connected." }, messages);
+			Assert.False(Port.IsOpen);
+		}
+
+		[Fact]
+		public void DisconnectClosesThePort()
+		{
+			Connect("--bootloader");
+			Assert.Contains("Device in bootloader mode.", Log);
+
+			Find<Button>("button1").PerformClick();
+
+			Assert.False(Port.IsOpen);
+			Assert.Equal("Connect", Find<Button>("button1").Text);
+		}
+
+		[Fact]
+		public void StartProgrammingUploadsTheFirmwareFile()
+		{
+			string file = WriteFirmware("FSM1_FPP1_Test_V_2_1.bin", 5000);
+			Connect();
+
+			Find<Button>("button2").PerformClick();
+			WaitForLog("Switched from bootloader to application...");
+
+			Assert.Contains("upload finished", Log);
+			Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(storedImage));
+			Assert.False(File.Exists(flashDat));
+		}
+
+		[Fact]
+		public void StartProgrammingRefusesAChosenFileOfAnotherDevice()
+		{
+			fileToChoose = WriteFirmware("OTHER_Test_V_2_1.bin", 100);
+			Connect();
+			Find<Button>("button3").PerformClick();
+			Assert.Contains("Upload file: " + fileToChoose, Log);
+
+			Find<Button>("button2").PerformClick();
+			WaitForLog("invalid file");
+
+			Assert.False(File.Exists(storedImage));
+		}
+
+		string Log
+		{
+			get { return Find<RichTextBox>("richTextBox1").Text; }
+		}
+
+		SerialPort Port
+		{
+			get { return (SerialPort)typeof(MainForm).GetField("serialPort", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form); }
+		}
+
+		T Find<T>(string name) where T : Control
+		{
+			return (T)form.Controls.Find(name, false)[0];
+		}
+
+		string WriteFirmware(string name, int size)
+		{
+			byte[] image = new byte[size];
+			new Random(size).NextBytes(image);
+			string path = Path.Combine(firmwareFolder, name);
+			File.WriteAllBytes(path, image);
+			return path;
+		}
+
+		/// <summary>
+		/// Starts the stand-in device with these options and a new MainForm, types the device's
+		/// port and clicks "connect to device".
+		/// </summary>
+		void Connect(params string[] deviceOptions)
+		{
+			device = Process.Start(new ProcessStartInfo("mono", Path.Combine(programFolder, "DeviceStandIn.exe") + " --image " + storedImage + " " + string.Join(" ", deviceOptions))
+			{
+				UseShellExecute = false,
+				RedirectStandardOutput = true,
+			});
+			OpenForm();
+			Find<ComboBox>("comboBox1").Text = device.StandardOutput.ReadLine();
+			Find<Button>("button1").PerformClick();
+		}
+
+		/// <summary>
+		/// Opens MainForm and answers its dialogs as a user would: a message box is read and
+		/// closed, the file dialog gets fileToChoose and "Open".
+		/// </summary>
+		void OpenForm()
+		{
+			form = new MainForm();
+			form.Show();
+			System.Windows.Forms.Timer user = new System.Windows.Forms.Timer { Interval = 200 };
+			user.Tick += delegate
+			{
+				foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList())
+				{
+					if (dialog.GetType().Name == "MessageBoxForm")
+					{
+						// Mono's message box keeps its text in this field.
+						messages.Add((string)dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog));
+						dialog.Close();
+					}
+					else
+					{
+						dialog.Controls.OfType<ComboBox>().First(c => c.Text == "openFileDialog1").Text = fileToChoose;
+						dialog.Controls.OfType<Button>().First(b => b.Text == "Open").PerformClick();
+					}
+				}
+			};
+			form.Disposed += delegate { user.Dispose(); };
+			user.Start();
+		}
+
+		// Runs the form's messages, as Application.Run would, until the log holds the text.
+		void WaitForLog(string text)
+		{
+			Stopwatch clock = Stopwatch.StartNew();
+			while (!Log.Contains(text))
+			{
+				Assert.True(clock.Elapsed.TotalSeconds < 120, "No \"" + text + "\" in the log:\n" + Log);
+				Application.DoEvents();
+				Thread.Sleep(20);
+			}
+		}
+	}
+}
