@@ -43,8 +43,8 @@ namespace CommunicationApp
 		public MainForm() /*Constructor */
 		{
 			InitializeComponent();
-			// Progress, labels and the log are written from the upload task, so cross-thread
-			// checks are turned off.
+			// Progress, labels and the log are changed from the upload task through OnUiThread;
+			// cross-thread checks are turned off.
 			Control.CheckForIllegalCrossThreadCalls = false;
 			richTextBox1.HideSelection = false;  //always show selected text
 			ShowSerialPorts();
@@ -225,14 +225,23 @@ namespace CommunicationApp
 		}
 		void log(string data)
 		{
-			// Mono's X11 driver hangs when the log scrolls from the upload task, so its lines are
-			// handed to the UI thread.
-			if (richTextBox1.InvokeRequired)
+			OnUiThread(() => richTextBox1.AppendText(DateTime.UtcNow.ToLongTimeString() + " " + data + "\n"));
+		}
+
+		/// <summary>
+		/// Runs a change of the form's controls on the UI thread: Mono's X11 driver hangs or
+		/// fails when the upload task draws them itself.
+		/// </summary>
+		void OnUiThread(Action change)
+		{
+			if (InvokeRequired)
 			{
-				richTextBox1.BeginInvoke((Action<string>)log, data);
-				return;
+				BeginInvoke(change);
 			}
-			richTextBox1.AppendText(DateTime.UtcNow.ToLongTimeString() + " " + data + "\n");
+			else
+			{
+				change();
+			}
 		}
 
 		public byte[] GetByteArrayFromBinaryFile(string path)
@@ -269,13 +278,17 @@ namespace CommunicationApp
 			try
 			{
 				//init progressbar for packets containing 1024 bytes each, plus two packets for information and closing
-				progressBar1.Value = 0;
-				progressBar1.Style = ProgressBarStyle.Blocks;
-				progressBar1.Minimum = 0;
-				progressBar1.Step = 1;
 				// One step per data packet plus header and closing packet; a 2500-byte file gives
 				// 2500/1024 + 2 = 4.
-				progressBar1.Maximum = (int)stream.Length / 1024 + 2;
+				int maximum = (int)stream.Length / 1024 + 2;
+				OnUiThread(delegate
+				{
+					progressBar1.Value = 0;
+					progressBar1.Style = ProgressBarStyle.Blocks;
+					progressBar1.Minimum = 0;
+					progressBar1.Step = 1;
+					progressBar1.Maximum = maximum;
+				});
 
 				Console.WriteLine("Wait for YMODEM-Start-Sequenz.");
 				while (serialPort.ReadByte() != 'C');
@@ -285,7 +298,7 @@ namespace CommunicationApp
 				SendYmodemInitialPacket(0x02, packetNumber, invertedPacketNumber, data, dataSize, path, stream, CRC, crcSize);
 
 				log("Erase Flash...");
-				label5.Text = "Erase Flash...";
+				OnUiThread(() => label5.Text = "Erase Flash...");
 
 				if(serialPort.ReadByte()!=(byte)ACK.ACK)
 				{
@@ -329,9 +342,10 @@ namespace CommunicationApp
 
 					//update label, progressbar and console for each packet being sent
 					int progress = (int)stream.Length / 1024 + 2;
-					label5.Text = packetNumber.ToString() + " / " + progress.ToString();
+					string packetText = packetNumber.ToString() + " / " + progress.ToString();
+					OnUiThread(() => label5.Text = packetText);
 					Console.WriteLine("Send packetnumber: " + packetNumber.ToString());
-					progressBar1.Value++; 
+					OnUiThread(() => progressBar1.Value++);
 
 					// Sum of number and inverse is always 255; the receiver checks this pair.
 					invertedPacketNumber = (255 - (packetNumber));
@@ -383,7 +397,7 @@ namespace CommunicationApp
 				stream.Close();
 			}
 
-			progressBar1.Value = progressBar1.Maximum;
+			OnUiThread(() => progressBar1.Value = progressBar1.Maximum);
 			Console.WriteLine("Finished file transfer.");
 
 			if (updateFailed)
@@ -534,7 +548,7 @@ namespace CommunicationApp
 				serialPort.Write("1");
 				log("Start upload...");
 
-				this.Cursor = Cursors.AppStarting;
+				OnUiThread(() => this.Cursor = Cursors.AppStarting);
 				if (File.Exists(binaryFilePath))
 				{
 					if (YmodemUploadFile(binaryFilePath))
@@ -553,7 +567,7 @@ namespace CommunicationApp
 				{
 					log("invalid filepath or filepath not choosen!");
 				}
-				this.Cursor = Cursors.Default;
+				OnUiThread(() => this.Cursor = Cursors.Default);
 			}
 			catch (System.TimeoutException texc)
 			{
