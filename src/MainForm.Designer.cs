@@ -164,6 +164,7 @@ namespace CommunicationApp
 			this.MinimumSize = new System.Drawing.Size(800, 400);
 			this.Name = "MainForm";
 			this.Text = "RalviZaprogrammer";
+			this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.MainForm_KeyDown);
 			this.ResumeLayout(false);
 			this.PerformLayout();
 

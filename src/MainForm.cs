@@ -151,10 +151,11 @@ namespace CommunicationApp
 
 						// flash.dat is written just before the bootloader flag is set and deleted
 						// after a good jump back to the application, so finding it here means the
-						// last update did not finish. Line 1 holds the file path.
+						// last update did not finish. Line 0 holds the category, line 1 the file path.
 						if (File.Exists(flashDatPath))
 						{
 							string[] lines = File.ReadAllLines(flashDatPath);
+							EvteRexDevice.CategoryNumber = Convert.ToInt32(lines[0]);
 							binaryFilePath = lines[1];
 							log("Last firmware update failed.");
 						}
@@ -612,6 +613,14 @@ namespace CommunicationApp
 				MessageBox.Show("Can't switch to application. Upload in progress");
 			}
 		}
+		// Esc cancels a running upload through abortFlag.
+		private void MainForm_KeyDown(object sender, KeyEventArgs e)
+		{
+			if (e.KeyCode == Keys.Escape && uploadFlag)
+			{
+				abortFlag = true;
+			}
+		}
 		private void Button3_Click(object sender, EventArgs e)
 		{
            	ChooseBinaryFile();
@@ -913,7 +922,7 @@ namespace CommunicationApp
 							res = res.Replace("_", ",");
 
 							// flash.dat line order: category, file path, old version, new version;
-							// the connect path reads line 1.
+							// the connect path reads lines 0 and 1.
 							lines[0] = EvteRexDevice.CategoryNumber.ToString();
 							lines[1] = binaryFilePath;
 							lines[2] = EvteRexDevice.FirmwareVersion.ToString();

@@ -6,6 +6,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -26,6 +27,7 @@ namespace CommunicationApp.Tests
 		Process device;
 		MainForm form;
 		string fileToChoose;
+		string port;
 
 		public DeviceJobTests()
 		{
@@ -117,6 +119,50 @@ namespace CommunicationApp.Tests
 			Assert.False(File.Exists(storedImage));
 		}
 
+		[Fact]
+		public void EscCancelsTheUploadAndTheDeviceKeepsItsFirmware()
+		{
+			WriteFirmware("FSM1_FPP1_Test_V_2_1.bin", 1 << 20);
+			Connect("--version", "1.0");
+
+			Find<Button>("button2").PerformClick();
+			WaitUntil(() => Find<ProgressBar>("progressBar1").Value > 1, "the upload");
+			// With KeyPreview set, the form takes the key before its controls.
+			typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { new KeyEventArgs(Keys.Escape) });
+			WaitForLog("Switched from bootloader to application...");
+
+			Assert.Contains("upload canceled", Log);
+			Find<Button>("button1").PerformClick();
+			int reconnect = Log.Length;
+			Find<Button>("button1").PerformClick();
+			Assert.Contains("Firmware version: 1\n", Log.Substring(reconnect));
+			Assert.False(File.Exists(storedImage));
+		}
+
+		[Fact]
+		public void AnUpdateCutOffPartWayIsFinishedAfterARestart()
+		{
+			string file = WriteFirmware("FSM1_FPP1_Test_V_2_1.bin", 1 << 20);
+			Connect();
+			Find<Button>("button2").PerformClick();
+			WaitUntil(() => Find<ProgressBar>("progressBar1").Value > 1, "the upload");
+
+			// The program is closed part-way: its port closes and its upload task ends.
+			Task upload = (Task)typeof(MainForm).GetField("_sendTask", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+			Port.Close();
+			form.Dispose();
+			WaitUntil(() => upload.IsCompleted, "the end of the upload task");
+			while (device.StandardOutput.ReadLine() != "Receive cut off.") ;
+			ConnectNewForm();
+			Assert.Contains("Last firmware update failed.", Log);
+
+			Find<Button>("button2").PerformClick();
+			WaitForLog("Switched from bootloader to application...");
+
+			Assert.Contains("upload finished", Log);
+			Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(storedImage));
+		}
+
 		string Log
 		{
 			get { return Find<RichTextBox>("richTextBox1").Text; }
@@ -152,16 +198,16 @@ namespace CommunicationApp.Tests
 				UseShellExecute = false,
 				RedirectStandardOutput = true,
 			});
-			OpenForm();
-			Find<ComboBox>("comboBox1").Text = device.StandardOutput.ReadLine();
-			Find<Button>("button1").PerformClick();
+			port = device.StandardOutput.ReadLine();
+			ConnectNewForm();
 		}
 
 		/// <summary>
-		/// Opens MainForm and answers its dialogs as a user would: a message box is read and
-		/// closed, the file dialog gets fileToChoose and "Open".
+		/// Opens MainForm, types the device's port and clicks "connect to device". The form's
+		/// dialogs are answered as a user would: a message box is read and closed, the file
+		/// dialog gets fileToChoose and "Open".
 		/// </summary>
-		void OpenForm()
+		void ConnectNewForm()
 		{
 			form = new MainForm();
 			form.Show();
@@ -185,15 +231,25 @@ namespace CommunicationApp.Tests
 			};
 			form.Disposed += delegate { user.Dispose(); };
 			user.Start();
+			Find<ComboBox>("comboBox1").Text = port;
+			Find<Button>("button1").PerformClick();
 		}
 
-		// Runs the form's messages, as Application.Run would, until the log holds the text.
 		void WaitForLog(string text)
 		{
+			WaitUntil(() => Log.Contains(text), "\"" + text + "\"");
+		}
+
+		// Runs the form's messages, as Application.Run would, until the condition holds.
+		void WaitUntil(Func<bool> condition, string what)
+		{
 			Stopwatch clock = Stopwatch.StartNew();
-			while (!Log.Contains(text))
+			while (!condition())
 			{
-				Assert.True(clock.Elapsed.TotalSeconds < 120, "No \"" + text + "\" in the log:\n" + Log);
+				if (clock.Elapsed.TotalSeconds > 120)
+				{
+					throw new TimeoutException("No " + what + " in time; the log:\n" + Log);
+				}
 				Application.DoEvents();
 				Thread.Sleep(20);
 			}
