@@ -122,7 +122,7 @@ namespace CommunicationApp.Tests
 		[Fact]
 		public void EscCancelsTheUploadAndTheDeviceKeepsItsFirmware()
 		{
-			WriteFirmware("FSM1_FPP1_Test_V_2_1.bin", 1 << 20);
+			WriteFirmware("FSM1_FPP1_Test_V_2_1.bin", 20 * 1024);
 			Connect("--version", "1.0");
 
 			Find<Button>("button2").PerformClick();
@@ -142,7 +142,7 @@ namespace CommunicationApp.Tests
 		[Fact]
 		public void AnUpdateCutOffPartWayIsFinishedAfterARestart()
 		{
-			string file = WriteFirmware("FSM1_FPP1_Test_V_2_1.bin", 1 << 20);
+			string file = WriteFirmware("FSM1_FPP1_Test_V_2_1.bin", 20 * 1024);
 			Connect();
 			Find<Button>("button2").PerformClick();
 			WaitUntil(() => Find<ProgressBar>("progressBar1").Value > 1, "the upload");
