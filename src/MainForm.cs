@@ -520,6 +520,7 @@ namespace CommunicationApp
 			else
 			{
 				log("upload already in progress");
+				return;
 			}
 
 			if (abortFlag)
@@ -533,8 +534,8 @@ namespace CommunicationApp
 			progressBar1.Value = 0;
 			label5.Text = "";
 			Thread.Sleep(2000);
-			// Runs after every click, even a failed or refused one, to bring the device back to
-			// its application.
+			// Runs after every click but one made during an upload, even a failed or refused one,
+			// to bring the device back to its application.
 			JumpToApplication();
 		}
 		private void HandleFileUpload()
@@ -577,6 +578,8 @@ namespace CommunicationApp
 			catch (Exception caught)
 			{
 				Console.WriteLine(String.Format("{0} caught.", caught));
+				log("upload failed");
+				OnUiThread(() => this.Cursor = Cursors.Default);
 			}
 		}
 
@@ -768,13 +771,15 @@ namespace CommunicationApp
 		}
 		/// <summary>
 		/// Picks the highest version among .bin files named
-		/// "FSM1_FPP1..._V_&lt;major&gt;_&lt;minor&gt;.bin"; e.g. "FSM1_FPP1_V_2_10.bin" gives
-		/// "2.10", parsed as 2.1. Any parse error drops to the catch and ends the search.
+		/// "FSM1_FPP1..._V_&lt;major&gt;_&lt;minor&gt;.bin", by major and then minor, so "2.10" is
+		/// above "2.9"; the device's float version is compared with "2.10" parsed as 2.1. Any parse
+		/// error drops to the catch and ends the search.
 		/// </summary>
 		private void SearchForFirmwareData()
 		{
 			string LocalFirmwareVersionString = "";
 			float LocalFirmwareVersion = 0;
+			Version HighestFirmwareVersion = new Version(0, 0);
 
 			int index = 0;
 			int last_V = 0;
@@ -801,8 +806,9 @@ namespace CommunicationApp
 
 							LocalFirmwareVersionString = LocalFirmwareVersionString.Replace("_", ".");
 
-							if ((Convert.ToSingle(LocalFirmwareVersionString, CultureInfo.InvariantCulture)) > LocalFirmwareVersion)
+							if (new Version(LocalFirmwareVersionString) > HighestFirmwareVersion)
 							{
+								HighestFirmwareVersion = new Version(LocalFirmwareVersionString);
 								LocalFirmwareVersion = (Convert.ToSingle(LocalFirmwareVersionString, CultureInfo.InvariantCulture));
 								index = cnt;
 							}
@@ -814,6 +820,7 @@ namespace CommunicationApp
 					{
 						//sets max Firmware file as filepath for upload
 						binaryFilePath = binaryFiles[index];
+						LocalFirmwareVersionString = HighestFirmwareVersion.ToString();
 						if (LocalFirmwareVersion > EvteRexDevice.FirmwareVersion)
 						{
 							log("Found a newer firmware file. Version: " + LocalFirmwareVersionString);

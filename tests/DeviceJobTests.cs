@@ -51,12 +51,13 @@ namespace CommunicationApp.Tests
 		public void ConnectFindsTheDeviceAndSelectsTheNewestFirmwareFile()
 		{
 			WriteFirmware("FSM1_FPP1_Test_V_1_5.bin", 100);
-			WriteFirmware("FSM1_FPP1_Test_V_2_1.bin", 100);
+			WriteFirmware("FSM1_FPP1_Test_V_2_9.bin", 100);
+			WriteFirmware("FSM1_FPP1_Test_V_2_10.bin", 100);
 			Connect("--address", "7", "--id", "4711", "--version", "1.0");
 
 			Assert.Contains("FSM1 detected.", Log);
 			Assert.Contains("Device ID: 4711 Modbusaddress: 7 Firmware version: 1\n", Log);
-			Assert.Contains("Selected firmware file: FSM1_FPP1_Test_V_2_1.bin", Log);
+			Assert.Contains("Selected firmware file: FSM1_FPP1_Test_V_2_10.bin", Log);
 			Assert.True(Find<Button>("button2").Enabled);
 		}
 
@@ -94,10 +95,13 @@ namespace CommunicationApp.Tests
 		[Fact]
 		public void StartProgrammingUploadsTheFirmwareFile()
 		{
-			string file = WriteFirmware("FSM1_FPP1_Test_V_2_1.bin", 5000);
+			string file = WriteFirmware("FSM1_FPP1_Test_V_2_1.bin", 20 * 1024);
 			Connect();
 
 			Find<Button>("button2").PerformClick();
+			// A second click during the upload must leave it running.
+			Find<Button>("button2").PerformClick();
+			Assert.Contains("upload already in progress", Log);
 			WaitForLog("Switched from bootloader to application...");
 
 			Assert.Contains("upload finished", Log);
