@@ -755,8 +755,6 @@ namespace CommunicationApp
 				byte[] high = BitConverter.GetBytes(s[0]);
 				byte[] low = BitConverter.GetBytes(s[1]);
 				byte[] result = new byte[4];
-				result[0] = 0x00;
-				result[1] = 0x00;
 				result[2] = high[0];
 				result[3] = high[1];
 				result[0] = low[0];
