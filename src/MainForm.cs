@@ -281,7 +281,7 @@ namespace CommunicationApp
 				//init progressbar for packets containing 1024 bytes each, plus two packets for information and closing
 				// One step per data packet plus header and closing packet; a 2500-byte file gives
 				// 2500/1024 + 2 = 4.
-				int maximum = (int)stream.Length / 1024 + 2;
+				int maximum = (int)stream.Length / dataSize + 2;
 				OnUiThread(delegate
 				{
 					progressBar1.Value = 0;
@@ -317,16 +317,16 @@ namespace CommunicationApp
 
 				do
 				{
-					size = stream.Read(data, 0, 1024);
+					size = stream.Read(data, 0, dataSize);
 					if (size == 0)
 					{
 						break;
 					}
 					// The last block is zero-filled to 1024 bytes, so the device receives a whole
 					// number of blocks.
-					if (size < 1024)
+					if (size < dataSize)
 					{
-						for (int i = size; i < 1024; i++)
+						for (int i = size; i < dataSize; i++)
 						{
 							data[i] = 0;
 						}
@@ -342,8 +342,7 @@ namespace CommunicationApp
 					}
 
 					//update label, progressbar and console for each packet being sent
-					int progress = (int)stream.Length / 1024 + 2;
-					string packetText = packetNumber.ToString() + " / " + progress.ToString();
+					string packetText = packetNumber.ToString() + " / " + maximum.ToString();
 					OnUiThread(() => label5.Text = packetText);
 					Console.WriteLine("Send packetnumber: " + packetNumber.ToString());
 					OnUiThread(() => progressBar1.Value++);
@@ -366,7 +365,7 @@ namespace CommunicationApp
 					}
 						
 					
-				} while (size == 1024 && !abortFlag);
+				} while (size == dataSize && !abortFlag);
 
 				//send EOT i.e. to terminate a file transaction
 				serialPort.Write(new byte[] { (byte)EOT.EOT }, 0, 1);
@@ -376,8 +375,8 @@ namespace CommunicationApp
 				invertedPacketNumber = 255;
 				// The closing packet is packet 0 with an all-zero body, which tells the receiver
 				// that no more files follow.
-				data = new byte[1024];
-				CRC = new byte[2];
+				data = new byte[dataSize];
+				CRC = new byte[crcSize];
 
 				sendYmodemClosingPacket(0x02, packetNumber, invertedPacketNumber, data, dataSize, CRC, crcSize);
 
